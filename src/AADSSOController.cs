@@ -394,9 +394,9 @@ namespace AADSSO
                 else
                     errMessage = response[AADSSOController.error] + " Correlation Id : " + transactionId;
 
-                // An error is passed in place of the token as a small JSON object. The message is
-                // not escaped, so quotes in it would break the JSON.
-                accessToken = string.Format("{{\"error\":\"{0}\"}}", errMessage);
+                // An error is passed in place of the token as a small JSON object, with the
+                // message escaped as a JSON string.
+                accessToken = string.Format("{{\"error\":{0}}}", JsonConvert.ToString(errMessage));
             }
 
             if (response.ContainsKey(AADSSOController.aadNonce))

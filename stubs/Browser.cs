@@ -73,7 +73,7 @@ namespace Dazzle.Browsers
             {
                 external?.SetAADError(JsonConvert.SerializeObject(new Dictionary<string, string>
                 {
-                    { "error", "No device id: the device is not joined to Azure AD." },
+                    { "error", "No device id: the device is not \"AzureAdJoined\"." },
                     { "correlationId", request["correlationId"] },
                 }));
                 return;

@@ -22,7 +22,7 @@ namespace AADSSO.Tests
     public class AADSSOControllerTests : IDisposable
     {
         private const string DefaultClientId = "00000000-0000-0000-0000-000000000000";
-        private const string PageError = "No device id: the device is not joined to Azure AD.";
+        private const string PageError = "No device id: the device is not \"AzureAdJoined\".";
         private readonly TextWriter stdout = Console.Out;
         private readonly TextWriter stderr = Console.Error;
         private readonly StringWriter output = new StringWriter();
@@ -169,7 +169,7 @@ namespace AADSSO.Tests
             CcmLaunchHandler.RaiseAADSSOEvent(launcher.LastHandle);
 
             string text = output.ToString();
-            Assert.Contains($"accessToken={{\"error\":\"{PageError} Correlation Id : {transactionId}\"}} aadNonce=" + Environment.NewLine, text);
+            Assert.Contains($"accessToken={{\"error\":\"{PageError.Replace("\"", "\\\"")} Correlation Id : {transactionId}\"}} aadNonce=" + Environment.NewLine, text);
             Assert.Contains("\"isStoreAnalyticsEnabled\":false,\"accessTokenSet\":false", text);
         }
     }
