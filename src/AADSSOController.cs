@@ -55,7 +55,7 @@ namespace AADSSO
         private const string aad_clientId = "clientId";
         private const string aad_redirectUri = "redirectUri";
         /// <summary>
-        /// The wait limit is in milliseconds, 30 * 1000 = 30000, so thirty seconds.
+        /// The wait limit in milliseconds: thirty seconds.
         /// </summary>
         private const int AAD_SSO_TIMEOUT = 30 * 1000;
 
