@@ -166,7 +166,7 @@ namespace AADSSO
                 
                 Tracer.AADSSO.Trace($"TransactionID:{transactionId}, DeviceID: {Config.deviceId}, RedirectUri: {Config.redirectUri}, ClientID: {Config.clientId}");
 
-                var stclObject = JsonConvert.SerializeObject(
+                var jsonArgument = JsonConvert.SerializeObject(
                new Dictionary<string, string>
                {
                            {aad_correlationId,transactionId },
@@ -176,18 +176,17 @@ namespace AADSSO
                            {aad_cnf, publicKey},
                });
                 // Call javascript function via comms to get the access token
-                callsToJavascript.invokeScriptAsync(callToJS_ctxs_async_getAADAccessToken, new object[] { stclObject });
+                callsToJavascript.invokeScriptAsync(callToJS_ctxs_async_getAADAccessToken, new object[] { jsonArgument });
                 // Await for the response
                 var completionTask = requestContext.WaitForAccessToken();
-                // This blocks the calling thread for up to the timeout. A true result means the
-                // response arrived, not that it timed out.
-                var timeout = completionTask.Wait(AAD_SSO_TIMEOUT);
+                // This blocks the calling thread for up to the timeout.
+                var responseReceived = completionTask.Wait(AAD_SSO_TIMEOUT);
                 // Remove the transactionId and AADSSORequestContext pair in all cases here
                 if (!requestMap.TryRemove(transactionId, out requestContext))
                 {
                     Tracer.AADSSO.Trace($"TransactionID:{transactionId}. Failed to remove AAD context from request map.");
                 }
-                if (timeout)
+                if (responseReceived)
                 {
                     Dictionary<string, string> dict = completionTask.Result;
                     if (dict != null && dict.ContainsKey(aad_accessToken))
@@ -226,14 +225,14 @@ namespace AADSSO
             AADSSOAuthCodeEventArgs args = eventArgs as AADSSOAuthCodeEventArgs;
             Tracer.AADSSO.Trace($"In SetAuthCode.");
 
-            var stclObject = JsonConvert.SerializeObject(
+            var jsonArgument = JsonConvert.SerializeObject(
                 new Dictionary<string, string>
                 {
                        { aad_authcode, args.authCode },
                        {aad_cnf, publicKey}
                 });
 
-            callsToJavascript.invokeScriptAsync(callToJS_ctxs_async_setAADData, new object[] { stclObject });
+            callsToJavascript.invokeScriptAsync(callToJS_ctxs_async_setAADData, new object[] { jsonArgument });
         }
 
         /// <summary>
@@ -308,7 +307,7 @@ namespace AADSSO
         /// </summary>
         private Dictionary<string, string> GetCCMAttributes()
         {
-            Dictionary<string, string> AADPublicKeyDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> attributes = new Dictionary<string, string>();
             int attrCount = 0;
             IntPtr attrNames = IntPtr.Zero;
             IntPtr attrValues = IntPtr.Zero;
@@ -329,7 +328,7 @@ namespace AADSSO
                         string value = Marshal.PtrToStringAnsi(values[i]);
                         // Add throws on a duplicate name, which ends the loop. The finally block
                         // still frees the arrays, but the strings not yet reached are not freed.
-                        AADPublicKeyDictionary.Add(name, value);
+                        attributes.Add(name, value);
                         Marshal.FreeCoTaskMem(names[i]);
                         names[i] = IntPtr.Zero;
                         Marshal.FreeCoTaskMem(values[i]);
@@ -349,7 +348,7 @@ namespace AADSSO
                     attrValues = IntPtr.Zero;
                 }
             }
-            return AADPublicKeyDictionary;
+            return attributes;
         }
 
         /// <summary>
